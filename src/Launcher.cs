@@ -16,7 +16,7 @@ using System.Windows.Forms;
 
 internal sealed class Launcher : Form
 {
-    private const string Endpoint = "https://203.0.113.10/updates/";
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("UPDATE_ENDPOINT") ?? "https://203.0.113.10/updates/";
     private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
     private readonly Image artwork;
     private readonly CancellationTokenSource cancel = new CancellationTokenSource();
@@ -34,6 +34,14 @@ internal sealed class Launcher : Form
     private static extern bool WritePrivateProfileString(string section, string key, string value, string path);
     [DllImport("user32.dll")] private static extern bool ReleaseCapture();
     [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
+
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        if (args.Length > 0 && args[0] == "--verify")
+            try { VerifyInstalled().GetAwaiter().GetResult(); return 0; } catch (Exception error) { Console.Error.WriteLine(error.Message); return 1; }
+        Application.Run(new Launcher(args)); return Environment.ExitCode;
+    }
 
     public Launcher(string[] args)
     {
@@ -320,3 +328,6 @@ internal sealed class Launcher : Form
     /// </summary>
     protected override void Dispose(bool disposing) { if (disposing) { cancel.Cancel(); artwork.Dispose(); } base.Dispose(disposing); }
 }
+
+internal sealed class Manifest { public List<PatchFile> files { get; set; } public List<string> news { get; set; } public string version { get; set; } }
+internal sealed class PatchFile { public string path { get; set; } public long size { get; set; } public string sha256 { get; set; } }
