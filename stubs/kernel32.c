@@ -33,11 +33,16 @@ static char *load(const char *path)
     return text;
 }
 
+static void trim(const char **start, const char **stop)
+{
+    while (*start < *stop && isspace((unsigned char)**start)) ++*start;
+    while (*stop > *start && isspace((unsigned char)(*stop)[-1])) --*stop;
+}
+
 /* Compares the trimmed text from start to stop with name, ignoring case. */
 static int same(const char *start, const char *stop, const char *name)
 {
-    while (start < stop && isspace((unsigned char)*start)) start++;
-    while (stop > start && isspace((unsigned char)stop[-1])) stop--;
+    trim(&start, &stop);
     return strlen(name) == (size_t)(stop - start) && strncasecmp(start, name, stop - start) == 0;
 }
 
@@ -49,15 +54,12 @@ static int find(const char *text, const char *section, const char *key, const ch
     for (const char *line = text; *line; )
     {
         const char *next = strchr(line, '\n'); next = next ? next + 1 : line + strlen(line);
-        const char *start = line, *stop = next;
-        while (start < stop && isspace((unsigned char)*start)) start++;
-        while (stop > start && isspace((unsigned char)stop[-1])) stop--;
+        const char *start = line, *stop = next; trim(&start, &stop);
         const char *mark = memchr(start, *start == '[' ? ']' : '=', stop - start);
         if (*start == '[') inside = mark && same(start + 1, mark, section);
         else if (inside && mark && same(start, mark, key))
         {
-            for (*value = mark + 1; *value < stop && isspace((unsigned char)**value); ++*value) { }
-            *end = stop; return 1;
+            *value = mark + 1; *end = stop; trim(value, end); return 1;
         }
         if (inside && stop > start) *end = next;
         line = next;
