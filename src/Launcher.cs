@@ -271,8 +271,8 @@ internal sealed class Launcher : Form
                 status = "Pronto para jogar"; detail = "RalroTor · Arquivos atualizados · " + manifest.version; progress = 1; ready = true;
             }
         }
-        catch (OperationCanceledException) { }
-        catch (Exception error) { status = "Não foi possível atualizar"; detail = error.Message; if (!closing) File.WriteAllText(Path.Combine(Root, "launcher-erro.log"), DateTime.Now + " " + error); }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
+        catch (Exception error) { status = "Não foi possível atualizar"; detail = error.Message; if (!closing) try { File.WriteAllText(Path.Combine(Root, "launcher-erro.log"), DateTime.Now + " " + error); } catch { } }
         finally { busy = false; if (!closing) Invalidate(); }
     }
 

@@ -48,7 +48,7 @@ public class LauncherTests
     {
         var start = new ProcessStartInfo("mono", "\"" + game + "Launcher.exe\" " + arguments) { UseShellExecute = false, RedirectStandardError = true };
         start.EnvironmentVariables["UPDATE_ENDPOINT"] = endpoint;
-        using (Process process = Process.Start(start)) { error = process.StandardError.ReadToEnd(); process.WaitForExit(); return process.ExitCode; }
+        using (Process process = Process.Start(start)) { if (!process.WaitForExit(120000)) process.Kill(); error = process.StandardError.ReadToEnd(); process.WaitForExit(); return process.ExitCode; }
     }
 
     private static int Run(string game, string endpoint, string arguments) { string error; return Run(game, endpoint, arguments, out error); }
@@ -118,6 +118,9 @@ public class LauncherTests
         Assert.Equal(1, Run(game, endpoint, "--play"));
         Assert.Equal(1, Run(game, endpoint, "--verify", out error));
         Assert.NotEmpty(error.Trim());
+        // A log that can't be written still leaves the failure on screen.
+        File.Delete(game + "launcher-erro.log"); Directory.CreateDirectory(game + "launcher-erro.log");
+        Assert.Equal(1, Run(game, endpoint, "--capture " + game + "erro.png"));
     }
 
     private static string Signed(string manifest, string signed)
