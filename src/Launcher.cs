@@ -92,8 +92,8 @@ internal sealed class Launcher : Form
         // Hit testing uses the same letterbox scale and offset as OnPaint, mapping clicks back
         // into the 1568 × 1003 artwork space. The action rectangles are in that space and must
         // stay in step with the painted art.
-        var size = ClientSize; var scale = Math.Min(size.Width / 1568f, ClientSize.Height / 1003f);
-        var x = (size.Width - 1568 * scale) / 2; var y = (ClientSize.Height - 1003 * scale) / 2;
+        var size = ClientSize; var scale = Math.Min(size.Width / 1568f, size.Height / 1003f);
+        var x = (size.Width - 1568 * scale) / 2; var y = (size.Height - 1003 * scale) / 2;
         var p = new PointF((point.X - x) / scale, (point.Y - y) / scale);
         for (int i = 0; i < actions.Length; i++) if (actions[i].Contains(p)) return i;
         return -1;
@@ -102,8 +102,8 @@ internal sealed class Launcher : Form
     protected override void OnPaint(PaintEventArgs e)
     {
         e.Graphics.Clear(Color.Black);
-        var size = ClientSize; var scale = Math.Min(size.Width / 1568f, ClientSize.Height / 1003f);
-        e.Graphics.TranslateTransform((ClientSize.Width - 1568 * scale) / 2, (ClientSize.Height - 1003 * scale) / 2);
+        var size = ClientSize; var scale = Math.Min(size.Width / 1568f, size.Height / 1003f);
+        e.Graphics.TranslateTransform((size.Width - 1568 * scale) / 2, (size.Height - 1003 * scale) / 2);
         e.Graphics.ScaleTransform(scale, scale); e.Graphics.DrawImage(artwork, 0, 0, 1568, 1003);
         using (var shade = new SolidBrush(Color.FromArgb(255, 12, 8, 10)))
         { e.Graphics.FillRectangle(shade, 49, 794, 713, 54); e.Graphics.FillRectangle(shade, 55, 893, 704, 38); e.Graphics.FillRectangle(shade, 1120, 530, 372, 169); }
