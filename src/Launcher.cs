@@ -107,11 +107,11 @@ internal sealed class Launcher : Form
         e.Graphics.ScaleTransform(scale, scale); e.Graphics.DrawImage(artwork, 0, 0, 1568, 1003);
         using (var shade = new SolidBrush(Color.FromArgb(255, 12, 8, 10)))
         { e.Graphics.FillRectangle(shade, 49, 794, 713, 54); e.Graphics.FillRectangle(shade, 55, 893, 704, 38); e.Graphics.FillRectangle(shade, 1120, 530, 372, 169); }
-        using (var white = new SolidBrush(Color.White)) using (var red = new SolidBrush(Color.FromArgb(224,10,40)))
+        using (var white = new SolidBrush(Color.White))
         using (var small = new Font("Georgia", 20)) using (var tiny = new Font("Segoe UI", 13))
         {
             e.Graphics.DrawString(status, small, white, new RectangleF(55, 806, 610, 42));
-            e.Graphics.DrawString(((int)(progress * 100)) + "%", small, white, 703, 806);
+            e.Graphics.DrawString((int)(progress * 100) + "%", small, white, 703, 806);
             DrawProgress(e.Graphics);
             e.Graphics.DrawString(detail, tiny, white, new RectangleF(55, 895, 704, 35));
             for (int i = 0; i < Math.Min(4, news.Count); i++) e.Graphics.DrawString(news[i], tiny, white, new RectangleF(1140, 535 + 43 * i, 345, 40));
