@@ -128,8 +128,8 @@ internal sealed class Launcher : Form
             using (var pen = new Pen(border,2)) graphics.DrawPath(pen,path); }
         // The filled width is never less than the bar height, so the rounded ends still form a
         // circle at tiny progress values. Progress is clamped to 1.
-        if (progress > 0) { var width = Math.Max(fill.Height, (float)(fill.Width * Math.Min(1, progress))); var value = new RectangleF(fill.X, fill.Y, width, fill.Height);
-            using (var path = Rounded(value)) using (var brush = new LinearGradientBrush(fill, Color.FromArgb(255,107,119), Color.FromArgb(102,0,16), LinearGradientMode.Vertical)) { var blend = new ColorBlend(); blend.Colors = new[]{Color.FromArgb(255,142,151),Color.FromArgb(239,8,36),Color.FromArgb(202,0,28),Color.FromArgb(82,0,13)}; blend.Positions = new[]{0f,.24f,.7f,1f}; brush.InterpolationColors = blend; graphics.FillPath(brush, path); }}
+        if (progress > 0) { var width = Math.Max(fill.Height, (float)(fill.Width * Math.Min(1, progress))); var filled = new RectangleF(fill.X, fill.Y, width, fill.Height);
+            using (var path = Rounded(filled)) using (var brush = new LinearGradientBrush(fill, Color.FromArgb(255,107,119), Color.FromArgb(102,0,16), LinearGradientMode.Vertical)) { var blend = new ColorBlend(); blend.Colors = new[]{Color.FromArgb(255,142,151),Color.FromArgb(239,8,36),Color.FromArgb(202,0,28),Color.FromArgb(82,0,13)}; blend.Positions = new[]{0f,.24f,.7f,1f}; brush.InterpolationColors = blend; graphics.FillPath(brush, path); }}
         graphics.SmoothingMode = oldMode;
     }
 
@@ -150,7 +150,7 @@ internal sealed class Launcher : Form
         // Payloads above 4 MiB are refused, and the serializer's MaxJsonLength uses the same
         // limit. Raise both together.
         var payload = await client.GetByteArrayAsync(Endpoint + "manifest.json"); if (payload.Length > 4194304) throw new IOException("Lista de atualização muito grande.");
-        string signature = await client.GetStringAsync(Endpoint + "manifest.sig"); byte[] proof = Convert.FromBase64String(signature);
+        byte[] proof = Convert.FromBase64String(await client.GetStringAsync(Endpoint + "manifest.sig"));
         using (var rsa = new RSACryptoServiceProvider())
         using (var sha = SHA256.Create()) { rsa.PersistKeyInCsp = false;
             using (var reader = new StreamReader(typeof(Launcher).Assembly.GetManifestResourceStream("updates-public.xml"))) rsa.FromXmlString(reader.ReadToEnd());
@@ -229,8 +229,8 @@ internal sealed class Launcher : Form
                 // the UI stays responsive, while progress fields are updated back on the UI thread
                 // after each await.
                 for (int i = 0; i < manifest.files.Count; i++) { PatchFile file = manifest.files[i]; cancel.Token.ThrowIfCancellationRequested();
-                    bool done = await Task.Run(() => Matches(file, Destination(file)));
-                    if (!done) changed.Add(file); progress = (i + 1.0) / manifest.files.Count; detail = "Conferindo " + (i + 1) + " de " + manifest.files.Count + " arquivos"; RefreshProgress(); }
+                    bool unchanged = await Task.Run(() => Matches(file, Destination(file)));
+                    if (!unchanged) changed.Add(file); progress = (i + 1.0) / manifest.files.Count; detail = "Conferindo " + (i + 1) + " de " + manifest.files.Count + " arquivos"; RefreshProgress(); }
                 long total = 0, downloaded = 0; foreach (PatchFile file in changed) total += file.size;
                 // A running client blocks installation only when something actually changed, so an
                 // up-to-date install still launches while the game is open.
@@ -280,8 +280,7 @@ internal sealed class Launcher : Form
     {
         try
         {
-            var information = new ProcessStartInfo(Path.Combine(Root, "main.exe")) { WorkingDirectory = Root, UseShellExecute = true };
-            Process.Start(information);
+            Process.Start(new ProcessStartInfo(Path.Combine(Root, "main.exe")) { WorkingDirectory = Root, UseShellExecute = true });
             WindowState = FormWindowState.Minimized;
         }
         catch (Exception error) { MessageBox.Show(this, error.Message, "RalroTor"); }
