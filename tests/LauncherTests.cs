@@ -48,7 +48,7 @@ public class LauncherTests
     {
         var start = new ProcessStartInfo("mono", "\"" + game + "Launcher.exe\" " + arguments) { UseShellExecute = false, RedirectStandardError = true };
         start.EnvironmentVariables["UPDATE_ENDPOINT"] = endpoint;
-        using (Process process = Process.Start(start)) { if (!process.WaitForExit(120000)) process.Kill(); error = process.StandardError.ReadToEnd(); process.WaitForExit(); return process.ExitCode; }
+        using (Process process = Process.Start(start)) { var read = process.StandardError.ReadToEndAsync(); if (!process.WaitForExit(120000)) process.Kill(); error = read.Result; process.WaitForExit(); return process.ExitCode; }
     }
 
     private static int Run(string game, string endpoint, string arguments) { string error; return Run(game, endpoint, arguments, out error); }
